@@ -8,11 +8,11 @@ namespace ReSwitch.Tests
 {
     public class ProgramTests
     {
-        private const string ModesA = "1920x1080,1280x720,1280x720,800x600";
+        private const string ListedModes = "1920x1080,1280x720,1280x720,800x600";
 
         // Runs that wait the program's 60-second countdown start side by side when the class is first used
-        private static readonly Task<string> switchAndRestore = Run("1920x1080", ModesA, "2", "Y");
-        private static readonly Task<string> switchAndKeep = Run("1920x1080", ModesA, "1", "N");
+        private static readonly Task<string> switchAndRestore = Run("1920x1080", ListedModes, "2", "Y");
+        private static readonly Task<string> switchAndKeep = Run("1920x1080", ListedModes, "1", "N");
         private static readonly Task<string> typedSize = Run("1024x768", "", "800", "600", "N");
         private static readonly Task<string> refusedSize = Run("1024x768", "", "4000", "3000");
         private static readonly Task<string> refusedRestore = Run("2560x1440", "1920x1080", "1", "Y");
@@ -38,7 +38,7 @@ namespace ReSwitch.Tests
         [Fact]
         public async Task ChoosesAgainWhenAlreadySet()
         {
-            string output = await Run("1920x1080", ModesA, "3", "Y", "3", "N");
+            string output = await Run("1920x1080", ListedModes, "3", "Y", "3", "N");
             Assert.Equal(2, output.Split("is already set").Length - 1);
             Assert.Equal(2, output.Split("3. 1920 x 1080").Length - 1);
             Assert.Contains("Exiting without changes.", output);
@@ -54,11 +54,11 @@ namespace ReSwitch.Tests
         }
 
         [Theory]
-        [InlineData("1920x1080", ModesA, "x", "Invalid selection.")]
-        [InlineData("1920x1080", ModesA, "4", "Invalid selection.")]
+        [InlineData("1920x1080", ListedModes, "x", "Invalid selection.")]
+        [InlineData("1920x1080", ListedModes, "4", "Invalid selection.")]
         [InlineData("1024x768", "", "abc", "Invalid width.")]
         [InlineData("1024x768", "", "800\n0", "Invalid height.")]
-        [InlineData("", ModesA, "", "Error: Could not get current display settings.")]
+        [InlineData("", ListedModes, "", "Error: Could not get current display settings.")]
         public async Task StopsOnBadInputOrNoDisplay(string current, string modes, string typed, string expected)
         {
             Assert.Contains(expected, await Run(current, modes, typed));
